@@ -15,7 +15,7 @@ namespace BelveRa;
 
 public class MainWindowViewModel : ViewModel
 {
-    private const string DownloadURL = "https://downloads.example/meltador.zip";
+    private static string DownloadURL => Environment.GetEnvironmentVariable("BELVERA_DOWNLOAD_URL") ?? "https://downloads.example/meltador.zip";
 
     #region Properties
     private bool isPickingCertificate = true;
@@ -203,7 +203,7 @@ public class MainWindowViewModel : ViewModel
 
             if (string.IsNullOrEmpty(SelectedProfile))
             {     
-                SelectedProfile = AvailableProfiles.First();
+                SelectedProfile = AvailableProfiles.FirstOrDefault() ?? string.Empty;
                 if (string.IsNullOrEmpty(SelectedProfile))
                 {
                     var profilesDescription = string.Join(',', AvailableProfiles);
