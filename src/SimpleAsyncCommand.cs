@@ -15,8 +15,12 @@ public class SimpleAsyncCommand : ICommand
 
     public event EventHandler? CanExecuteChanged
     {
-        add { }
-        remove { }
+        add
+        {
+        }
+        remove
+        {
+        }
     }
 
     public bool CanExecute(object? parameter)

@@ -29,7 +29,7 @@ public sealed class RegistryKey : IDisposable
 {
     private readonly string path;
 
-    public RegistryKey(string path)
+    internal RegistryKey(string path)
     {
         this.path = path;
     }
