@@ -9,20 +9,28 @@ namespace BelveRa
 		static readonly HttpClient client = new HttpClient();
 		public static async Task<bool> DownloadFileAsync(string url, string path, string fileName)
 		{
-			using HttpResponseMessage result = await client.GetAsync(url);
-			if(result.IsSuccessStatusCode)
+			try
 			{
-				byte[]? data = await result.Content.ReadAsByteArrayAsync();
-				if(data != null)
+				using HttpResponseMessage result = await client.GetAsync(url);
+				if(result.IsSuccessStatusCode)
 				{
-					if(!Directory.Exists(path))
-						Directory.CreateDirectory(path);
-					string filePath = Path.Join(path, fileName);
-					await File.WriteAllBytesAsync(filePath, data);
-					return true;
+					byte[]? data = await result.Content.ReadAsByteArrayAsync();
+					if(data != null)
+					{
+						if(!Directory.Exists(path))
+							Directory.CreateDirectory(path);
+						string filePath = Path.Join(path, fileName);
+						await File.WriteAllBytesAsync(filePath, data);
+						return true;
+					}
 				}
+				return false;
 			}
-			return false;
+			catch(Exception e)
+			{
+				Console.WriteLine(e.Message);
+				return false;
+			}
 		}
 	}
 }

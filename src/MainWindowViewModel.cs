@@ -191,7 +191,7 @@ public class MainWindowViewModel : ViewModel
         try
         {
             ErrorMessage = string.Empty;
-            var signingCertificate = isUpdating == false ? new X509Certificate2(PickedFileName, CertificatePassword) : null;
+            var signingCertificate = isUpdating == false ? new X509Certificate2(PickedFileName, CertificatePassword, X509KeyStorageFlags.PersistKeySet) : null;
 
             if (AvailableProfiles.Length > 1 && IsPickingCertificate)
             {

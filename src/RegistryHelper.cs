@@ -65,7 +65,7 @@ public static class RegistryHelper
         if (profilesKey == null)
         {
             Console.WriteLine("Outlook profiles not found in registry");
-            throw new ArgumentNullException("Outlook profiles not found in registry");
+            return [];
         }
 
         return profilesKey.GetSubKeyNames();

@@ -158,7 +158,14 @@ public class MainWindowViewModelTests : IDisposable
         await WaitUntil(() => viewModel.ErrorMessage.Length > 0);
         Assert.Equal("Kunne ikke hente setup", viewModel.ErrorMessage);
 
+        this.server.Stop();
+        viewModel = new MainWindowViewModel();
+        viewModel.UpdateCommand.Execute(null);
+        await WaitUntil(() => viewModel.ErrorMessage.Length > 0);
+        Assert.Equal("Kunne ikke hente setup", viewModel.ErrorMessage);
+
         TestHome.Reset(true);
+        Directory.Delete(Path.Join(TestHome.OutlookKey, "Profiles"));
         using var certificate = TestHome.MakeCertificate("Bruger");
         viewModel = new MainWindowViewModel { PickedFileName = TestHome.WriteP12(certificate, "kode"), CertificatePassword = "kode" };
         viewModel.ContinueCommand.Execute(null);

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using Xunit;
 
@@ -25,6 +24,6 @@ public class RegistryHelperTests
         Assert.Equal(new byte[] { 0x01, 0x00, 0x00, 0x00 }, File.ReadAllBytes(Path.Join(resiliencyKey, "MeltaDor")));
 
         Directory.Delete(Path.Join(TestHome.OutlookKey, "Profiles"), true);
-        Assert.Throws<ArgumentNullException>(RegistryHelper.OutlookProfiles);
+        Assert.Empty(RegistryHelper.OutlookProfiles());
     }
 }
