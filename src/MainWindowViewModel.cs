@@ -162,13 +162,13 @@ public class MainWindowViewModel : ViewModel
 
     private static async Task<string?> DoOpenFilePickerAsync()
     {
-        var topLevel = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)
+        var storageProvider = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)
             ?.MainWindow?.StorageProvider;
 
-        if (topLevel is null)
+        if (storageProvider is null)
             throw new NullReferenceException("Missing StorageProvider instance.");
 
-        var files = await topLevel.OpenFilePickerAsync(new FilePickerOpenOptions()
+        var files = await storageProvider.OpenFilePickerAsync(new FilePickerOpenOptions()
         {
             Title = "Vælg certifikat",
             AllowMultiple = false,

@@ -79,19 +79,19 @@ public static class OutlookSettingsBuilder
                         0x02, 0x02]);
 
         // Payload generation
-        List<byte> settingsPayload =
+        List<byte> header =
             [
                 0x01, 0x00, 0x00, 0x00
             ];
-        settingsPayload.AddRange(BitConverter.GetBytes((long)payload.Count));
-        settingsPayload.AddRange(BitConverter.GetBytes(20L));
-        payload.InsertRange(0, settingsPayload);
+        header.AddRange(BitConverter.GetBytes((long)payload.Count));
+        header.AddRange(BitConverter.GetBytes(20L));
+        payload.InsertRange(0, header);
 
         // Pad to 16 byte alignment
-        int modulo = 16 - payload.Count % 16;
-        if (modulo > 0)
+        int padding = 16 - payload.Count % 16;
+        if (padding > 0)
         {
-            payload.AddRange(Enumerable.Repeat<byte>(0, modulo));
+            payload.AddRange(Enumerable.Repeat<byte>(0, padding));
         }
 
         return [.. payload];

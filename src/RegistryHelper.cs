@@ -22,14 +22,14 @@ public static class RegistryHelper
 
             byte[] flagsData = [flags, 0x00, 0x00, 0x00];
 
-            using RegistryKey? utilsKey = Registry.CurrentUser.CreateSubKey($"Software\\Microsoft\\Office\\16.0\\Outlook\\Profiles\\{profile}\\c02ebc5353d9cd11975200aa004ae40e", true);
-            if (utilsKey == null)
+            using RegistryKey? settingsKey = Registry.CurrentUser.CreateSubKey($"Software\\Microsoft\\Office\\16.0\\Outlook\\Profiles\\{profile}\\c02ebc5353d9cd11975200aa004ae40e", true);
+            if (settingsKey == null)
             {
                 return false;
             }
 
-            utilsKey.SetValue("11020355", settings);
-            utilsKey.SetValue("00030354", flagsData);
+            settingsKey.SetValue("11020355", settings);
+            settingsKey.SetValue("00030354", flagsData);
             return true;
         }
         catch (Exception error)
@@ -43,13 +43,13 @@ public static class RegistryHelper
     {
         try
         {
-            using RegistryKey? utilsKey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Office\\16.0\\Outlook\\Resiliency\\DoNotDisableAddinList", true);
-            if (utilsKey == null)
+            using RegistryKey? addinListKey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Office\\16.0\\Outlook\\Resiliency\\DoNotDisableAddinList", true);
+            if (addinListKey == null)
             {
                 return false;
             }
 
-            utilsKey.SetValue("MeltaDor", 1, RegistryValueKind.DWord);
+            addinListKey.SetValue("MeltaDor", 1, RegistryValueKind.DWord);
             return true;
         }
         catch (Exception error)
