@@ -8,7 +8,6 @@ using Avalonia;
 using Avalonia.Platform.Storage;
 using Avalonia.Controls.ApplicationLifetimes;
 using System.Diagnostics;
-using System.Reflection;
 using System.IO.Compression;
 
 namespace BelveRa;
@@ -260,8 +259,6 @@ public class MainWindowViewModel : ViewModel
                 ErrorMessage = $"Ukendt fejl: {error.Message}";
             }
         }
-
-        await Task.CompletedTask;
     }
 
     private bool isUpdating = false;
